@@ -1,0 +1,46 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.ManicTimeGrammar;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins;
+
+namespace ClientPlugins.Timelines.OutlookCalendar
+{
+    public class OutlookCalendarActivityFetcher : IActivityFetcher
+
+    {
+        private readonly ITimelineEntityFactory _timelineEntityFactory;
+
+        private readonly GlobalAppSettings _globalAppSettings;
+
+        public OutlookCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, GlobalAppSettings globalAppSettings)
+        {
+            _timelineEntityFactory = timelineEntityFactory;
+            _globalAppSettings = globalAppSettings;
+        }
+
+        public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query,
+            DefaultNodeBehavior defaultNodeBehavior)
+        {
+            var time = this._globalAppSettings.GetSnapshot(null, false).GetDayStartShift();
+            for (var date = endDate; date >= startDate; date--)
+            {
+                var timeLine = (OutlookCalendarTimeline)timeline;
+                var events = OutlookCalendarImporter.GetEvents(timeLine.OutlookCalendars, timeLine.UseCategories,
+                        () => _timelineEntityFactory.Create<Group>(timeline),
+                        () => _timelineEntityFactory.Create<Activity>(timeLine), WindowsDayStartShiftHelper.AsStartDateTime(date, (TimeSpan)time), WindowsDayStartShiftHelper.AsEndDateTime(date, (TimeSpan)time),
+                        (TimeSpan)time);
+
+                foreach (var evt in events.OrderByDescending(a => a.EndTime))
+                    yield return evt;
+            }
+        }
+    }
+}

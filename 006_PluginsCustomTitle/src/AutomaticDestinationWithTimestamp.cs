@@ -1,0 +1,33 @@
+using System;
+using JumpList.Automatic;
+
+namespace Plugins.CustomTitle
+{
+    public class AutomaticDestinationWithTimestamp
+    {
+        private readonly AutomaticDestination _automaticDestination;
+        private readonly DateTime _timestamp;
+
+        public AutomaticDestination AutomaticDestination
+        {
+            get
+            {
+                return _automaticDestination;
+            }
+        }
+
+        public DateTime Timestamp
+        {
+            get
+            {
+                return _timestamp;
+            }
+        }
+
+        public AutomaticDestinationWithTimestamp(AutomaticDestination automaticDestination, DateTime timestamp)
+        {
+            _automaticDestination = automaticDestination;
+            _timestamp = timestamp;
+        }
+    }
+}

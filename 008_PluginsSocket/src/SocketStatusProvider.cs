@@ -1,0 +1,31 @@
+using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+
+namespace Plugins.Socket
+{
+
+   [ApplicationStatusProviderAttribute(ApplicationStatusPriority = ApplicationStatusPriority.Normal)]
+   public class SocketStatusProvider : IApplicationStatusProvider
+   {
+      public ApplicationStatus? GetApplicationStatus(ActiveProcess process, nint windowHandle)
+      {
+
+         var isPrivate = DocumentSocketServer.IsPrivate(process.ProcessName, process.ProcessId);
+
+         if (isPrivate != null)
+         {
+
+            if (isPrivate == true)
+            {
+               return ApplicationStatus.Private;
+            }
+
+            return ApplicationStatus.Vacant;
+         }
+
+
+         return null;
+
+      }
+   }
+}
