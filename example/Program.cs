@@ -7,6 +7,7 @@ using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 var parts = new[]
 {
     typeof(Plugins.BluebeamRevu.BluebeamRevuRetriever).Assembly,
+    typeof(Plugins.Brave.BravePluginServiceConfigurator).Assembly,
     typeof(Plugins.MsProject.MsProjectRetriever).Assembly,
     typeof(Plugins.Socket.SocketDocumentRetreiver).Assembly,
 };
