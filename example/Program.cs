@@ -8,6 +8,7 @@ var parts = new[]
 {
     typeof(Plugins.BluebeamRevu.BluebeamRevuRetriever).Assembly,
     typeof(Plugins.Brave.BravePluginServiceConfigurator).Assembly,
+    typeof(Plugins.CustomTitle.CustomTitlePlugin).Assembly,
     typeof(Plugins.MsProject.MsProjectRetriever).Assembly,
     typeof(Plugins.Socket.SocketDocumentRetreiver).Assembly,
 };

@@ -11,12 +11,21 @@ namespace Tests;
 public sealed class TestHost : IDisposable
 {
     public TestHost(params Assembly[] parts)
+        : this(_ => { }, parts)
+    {
+    }
+
+    /// <summary>A host started after <paramref name="prepare"/> has laid files in the data folder.</summary>
+    public TestHost(Action<string> prepare, params Assembly[] parts)
     {
         Root = Directory.CreateTempSubdirectory("plugins-test").FullName;
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", AppData);
         Directory.CreateDirectory(AppData);
-        Host = new PluginHost(Path.Combine(Root, "data"), parts);
+        prepare(Directory.CreateDirectory(DataDir).FullName);
+        Host = new PluginHost(DataDir, parts);
     }
+
+    public string DataDir => Path.Combine(Root, "data");
 
     public string Root { get; }
     public string AppData => Path.Combine(Root, "appdata");
