@@ -8,15 +8,17 @@ public class CustomTitleTests
 
     private static string LocalRules(TestHost test) => Path.Combine(test.DataDir, "Plugins.CustomTitle", "Local.txt");
 
-    private static string[] WaitForDocuments(TestHost test, string title, Func<string[], bool> until)
+    /// <summary>Edits the rules until the watcher has seen it (a watch set up just before may miss the first edit).</summary>
+    private static string EditRulesAndWait(TestHost test, string rules, Func<int, string> title, string expected)
     {
-        var documents = test.Documents("notepad", 12, title: title);
-        for (var i = 0; i < 50 && !until(documents); i++)
+        var documents = Array.Empty<string>();
+        for (var i = 0; i < 50 && !documents.SequenceEqual([expected]); i++)
         {
+            File.WriteAllText(LocalRules(test), rules);
             Thread.Sleep(100);
-            documents = test.Documents("notepad", 12, title: title);
+            documents = test.Documents("notepad", 12, title: title(i)).Select(d => d.Replace(i.ToString(), "")).ToArray();
         }
-        return documents;
+        return Assert.Single(documents);
     }
 
     [Fact]
@@ -52,9 +54,8 @@ public class CustomTitleTests
             Assert.Empty(test.Documents("notepad", 12, title: "Untitled"));
             Assert.Empty(test.Documents("wordpad", 12, title: "report.txt - Notepad"));
 
-            File.WriteAllText(LocalRules(test), "notepad\t^(.*) - Notepad$\t^(.*)\\.txt - Notepad$" + Environment.NewLine);
-            Assert.Equal(["CustomTitleRetreiver: group=notes.txt document=notes type=File"],
-                WaitForDocuments(test, "notes.txt - Notepad", d => d.Length == 1 && d[0].Contains("document=notes ")));
+            const string expected = "CustomTitleRetreiver: group=notes.txt document=notes type=File";
+            Assert.Equal(expected, EditRulesAndWait(test, "notepad\t^(.*) - Notepad$\t^(.*)\\.txt - Notepad$" + Environment.NewLine, i => $"notes{i}.txt - Notepad", expected));
         }
         finally
         {

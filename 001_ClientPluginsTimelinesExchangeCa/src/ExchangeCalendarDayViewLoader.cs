@@ -1,10 +1,8 @@
 #pragma warning disable CS1591
 using System.Linq;
-using ManicTime.Api.Ioc;
 using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
-using Finkit.ManicTime.Plugins.Methods.LoadTimeSummary;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Shared.Helpers;

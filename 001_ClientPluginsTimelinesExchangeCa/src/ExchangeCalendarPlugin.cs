@@ -17,7 +17,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     {
         private const string PluginDisplayNameKey =
             "ManicTime.Plugin.ExchangeCalendar.Name";
-        private const string TimelineTypeName = ExchangeCalendarLoaderPluginConstants.Timeline;
+        private const string TimelineTypeName = ExchangeCalendarLoaderPluginConstants.TimelineTypeName;
 
         public ExchangeCalendarPlugin(
             ITranslator translator,

@@ -5,7 +5,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using Finkit.ManicTime.Client.Main.Logic;
 using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Time;
 using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.Models;
 
@@ -56,6 +58,43 @@ namespace ClientPlugins.Timelines.ExchangeCalendar {
                     yield return item;
                 }
             }
+        }
+
+        /// <summary>
+        /// The events of the account's calendar named like the source, in the range by their time, or by their last
+        /// update when the loading date field says so.
+        /// </summary>
+        public IEnumerable<Office365CalendarEvent> GetCalendarEvents(
+            TimeRange range,
+            bool processRecurrences,
+            CalendarSource source,
+            bool isFetching,
+            CalendarLoadingDateField loadingDateField,
+            CancellationToken cancellationToken) {
+
+            var calendar = GetCalendars().Result.FirstOrDefault(c => string.Equals(c.Name, source.Name, StringComparison.OrdinalIgnoreCase));
+            if (calendar == null) {
+                return Enumerable.Empty<Office365CalendarEvent>();
+            }
+
+            var byUpdateTime = loadingDateField == CalendarLoadingDateField.EventUpdateTime;
+            var items = _dataAccessApi
+                .GetCalendarItemsForCalendar(_globCredentials.AccessToken, calendar.Id, byUpdateTime ? DateTime.MinValue : range.From, byUpdateTime ? DateTime.MaxValue : range.To)
+                .ToArrayAsync(cancellationToken).AsTask().Result;
+
+            return items
+                .Where(item => !byUpdateTime || item.LastModifiedDateTime >= range.From && item.LastModifiedDateTime <= range.To)
+                .Select(item => new Office365CalendarEvent {
+                    StartTime = item.Start.ToDateTimeOffset(),
+                    EndTime = item.End.ToDateTimeOffset(),
+                    Subject = item.Subject,
+                    Location = item.Location?.DisplayName,
+                    Category = string.Join(";", item.Categories ?? new List<string>()),
+                    LastUpdate = item.LastModifiedDateTime,
+                    UniqueId = item.Id,
+                    Rrule = processRecurrences ? item.Recurrence ?? "" : ""
+                })
+                .ToArray();
         }
 
         public async Task<Office365CalendarData[]> GetCalendars(ExchangeCalendarTimeline timeline = null) {

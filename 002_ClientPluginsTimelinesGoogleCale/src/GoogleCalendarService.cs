@@ -11,8 +11,8 @@ using Google.Apis.Services;
 using Google.Apis.Util.Store;
 using ManicTime.GoogleCalendar;
 using ClientPlugins.Timelines.GoogleCalendar.Wizard;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Helpers;
 using System.Drawing;
 
 namespace ClientPlugins.Timelines.GoogleCalendar

@@ -252,8 +252,8 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
             ExchangeCalendarTimeline timeline;
             if (this.State.EditedTimeline == null)
             {
-                timeline = (ExchangeCalendarTimeline)this.timelineFactory.Create("exchange-calendar-v2", "exchange-calendar-v2");
-                timeline.SourceTypeName = "exchange-calendar-v2";
+                timeline = (ExchangeCalendarTimeline)this.timelineFactory.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, ExchangeCalendarLoaderPluginConstants.TimelineTypeName);
+                timeline.SourceTypeName = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
             }
             else
                 timeline = (ExchangeCalendarTimeline)this.State.EditedTimeline;

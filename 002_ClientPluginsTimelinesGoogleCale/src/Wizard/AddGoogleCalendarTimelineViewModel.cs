@@ -2,20 +2,20 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Client.Main.Views;
-using Oblatix.ManicTime.Client.Views;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Common.Core;
-using Oblatix.ManicTime.Common.Localization;
-using Oblatix.ManicTime.Common.WpfViewsLib.Tooltips;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Common.Localization;
+using Finkit.ManicTime.Common.WpfViewsLib.Tooltips;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Helpers;
 using Google.Apis.Auth.OAuth2;
 using System.Windows;
 using Application = System.Windows.Application;
 using Guid = System.Guid;
-using IDispatcherCommand = Oblatix.ManicTime.Client.Views.IDispatcherCommand;
-using ITimelineFactory = Oblatix.ManicTime.Common.Core.ITimelineFactory;
+using IDispatcherCommand = Finkit.ManicTime.Client.Views.IDispatcherCommand;
+using ITimelineFactory = Finkit.ManicTime.Common.Core.ITimelineFactory;
 
 namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 {

@@ -2,6 +2,13 @@
 // what the parts registered. Used by the example and the tests.
 using System.IO;
 using System.Reflection;
+using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Client.Plugins.Timelines;
+using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
@@ -37,7 +44,7 @@ namespace HostStandIn
                 var context = new PluginContext(part, Directory.CreateDirectory(Path.Combine(dataDir, part.GetName().Name)).FullName);
                 contexts[part] = context;
                 using var partServices = new ServiceCollection().AddSingleton(context).BuildServiceProvider();
-                foreach (var type in part.GetTypes().Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
+                foreach (var type in LoadableTypes(part).Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
                 {
                     ((IServiceConfigurator)ActivatorUtilities.CreateInstance(partServices, type)).ConfigureServices(collection);
                 }
@@ -45,11 +52,20 @@ namespace HostStandIn
 
             collection.AddLogging();
             collection.AddSingleton(Settings);
+            collection.AddSingleton(Timelines);
+            collection.AddSingleton<ITimelineTypeRegistry>(Timelines);
+            collection.AddSingleton<ISourceTypeRegistry>(Timelines);
+            collection.AddSingleton<ITimelineFactory>(Timelines);
+            collection.AddSingleton<ITimelineEntityFactory>(Timelines);
+            collection.AddSingleton<IPE>(Timelines);
+            collection.AddSingleton<ITranslator>(Timelines);
+            collection.AddSingleton<TimelinesMessageClient>();
+            collection.AddSingleton<TimelinesPlugin>();
             services = collection.BuildServiceProvider();
 
             foreach (var part in parts)
             {
-                foreach (var type in part.GetTypes().Where(t => t.IsDefined(typeof(PluginAttribute))))
+                foreach (var type in LoadableTypes(part).Where(t => t.IsDefined(typeof(PluginAttribute))))
                 {
                     plugins.Add(CreatePlugin(type, contexts[part]));
                 }
@@ -57,6 +73,8 @@ namespace HostStandIn
         }
 
         public GlobalAppSettings Settings { get; }
+
+        public TimelineRegistry Timelines { get; } = new();
 
         public IServiceProvider Services => services;
 
@@ -68,6 +86,18 @@ namespace HostStandIn
                 yield return "automation retriever: " + retriever.GetType().FullName;
             foreach (var provider in services.GetServices<IApplicationStatusProvider>())
                 yield return "status provider: " + provider.GetType().FullName;
+            foreach (var type in Timelines.TimelineTypes.Keys)
+                yield return "timeline type: " + type;
+            foreach (var loader in services.GetRequiredService<TimelinesPlugin>().TimelineTypeProvider.DataLoaders)
+                yield return $"data loader: {loader.Key} {loader.Value().GetType().Name}";
+            foreach (var type in Timelines.SourceTypes.Keys)
+                yield return "source type: " + type;
+            foreach (var loader in Timelines.DayViewLoaders)
+                yield return $"day view loader: {loader.Key} {loader.Value.GetType().FullName}";
+            foreach (var fetcher in Timelines.Fetchers)
+                yield return $"fetcher: {fetcher.Key} {fetcher.Value.GetType().FullName}";
+            foreach (var type in Timelines.WizardFactories.Keys)
+                yield return "wizard: " + type;
         }
 
         /// <summary>Every retriever's answer for the active window, in call order.</summary>
@@ -128,6 +158,19 @@ namespace HostStandIn
                 : t.IsGenericType && t.GetGenericTypeDefinition() == typeof(Func<>) ? typeof(PluginHost).GetMethod(nameof(Factory), BindingFlags.NonPublic | BindingFlags.Instance)!.MakeGenericMethod(t.GetGenericArguments()).Invoke(this, null)
                 : services.GetRequiredService(t));
             return constructor.Invoke(arguments.ToArray());
+        }
+
+        /// <summary>The part's types that load here (its WPF views don't: there is no WPF at run time).</summary>
+        private static IEnumerable<Type> LoadableTypes(Assembly part)
+        {
+            try
+            {
+                return part.GetTypes();
+            }
+            catch (ReflectionTypeLoadException ex)
+            {
+                return ex.Types.Where(t => t != null);
+            }
         }
 
         private Func<T> Factory<T>() => () => services.GetRequiredService<T>();

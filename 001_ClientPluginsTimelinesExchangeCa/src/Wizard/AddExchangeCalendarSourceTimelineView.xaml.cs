@@ -1,0 +1,14 @@
+using Finkit.ManicTime.Client.Main.Views;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard;
+
+/// <summary>
+/// Interaction logic for AddExchangeCalendarSourceTimelineView.xaml
+/// </summary>
+public partial class AddExchangeCalendarSourceTimelineView : ViewControl
+{
+    public AddExchangeCalendarSourceTimelineView()
+    {
+        InitializeComponent();
+    }
+}
