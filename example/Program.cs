@@ -12,6 +12,7 @@ using Microsoft.Extensions.DependencyInjection;
 var parts = new[]
 {
     typeof(ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarPlugin).Assembly,
+    typeof(ClientPlugins.Timelines.GoogleCalendar.GoogleCalendarPlugin).Assembly,
     typeof(Plugins.BluebeamRevu.BluebeamRevuRetriever).Assembly,
     typeof(Plugins.Brave.BravePluginServiceConfigurator).Assembly,
     typeof(Plugins.CustomTitle.CustomTitlePlugin).Assembly,

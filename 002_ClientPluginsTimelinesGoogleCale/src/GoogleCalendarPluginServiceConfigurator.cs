@@ -1,6 +1,7 @@
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 
 namespace ClientPlugins.Timelines.GoogleCalendar;
 
@@ -21,5 +22,6 @@ public class GoogleCalendarPluginServiceConfigurator : IServiceConfigurator
         services.AddSingleton<GoogleCalendarActivityFetcher>();
         services.AddSingleton<GoogleCalendarImporter>();
         services.AddSingleton<GoogleCalendarDayViewLoader>();
+        services.AddTransient<AddGoogleCalendarTimelineViewModel>();
     }
 }

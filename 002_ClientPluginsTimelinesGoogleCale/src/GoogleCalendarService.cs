@@ -50,7 +50,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                      clientSecrets,
                      scopes,
                      timelineKey,
-                     cancellationToken: cancellationToken,
+                     taskCancellationToken: cancellationToken,
                      dataStore: dataStore).ConfigureAwait(false);
             }
             catch (ArgumentException)

@@ -18,6 +18,13 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             set => Properties[CalendarsToShowPropertyName] = value;
         }
 
+        public const string TimelineKeyPropertyName = "TimelineKey";
+        public string TimelineKey
+        {
+            get => GetPropertyValueOrDefault<string>(TimelineKeyPropertyName);
+            set => Properties[TimelineKeyPropertyName] = value;
+        }
+
         public GoogleCalendarTimeline(TimelineType timelineType, string typeName, string genericTypeName, Func<Timeline, string> getDefaultDisplayName)
             : base(timelineType, typeName, genericTypeName, getDefaultDisplayName) { }
     }

@@ -7,7 +7,6 @@ using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Common.Core;
 using Finkit.ManicTime.Common.Localization;
-using Finkit.ManicTime.Common.WpfViewsLib.Tooltips;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Helpers;
 using Google.Apis.Auth.OAuth2;
@@ -174,10 +173,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             if (State.EditedTimeline == null)
             {
                 if (_credential == null) return false;
-                timeline = (GoogleCalendarTimeline)_timelineFactory.Create(GoogleCalendarPluginSourceType.Name, "");
+                timeline = (GoogleCalendarTimeline)_timelineFactory.Create(GoogleCalendarPlugin.SourceTypeName, "");
                 timeline.TimelineKey = _connectionId;
                 timeline.SourceAddress = "";
-                timeline.SourceTypeName = GoogleCalendarPluginSourceType.Name;
+                timeline.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
             }
             else
             {
