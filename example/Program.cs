@@ -13,6 +13,7 @@ var parts = new[]
 {
     typeof(ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarPlugin).Assembly,
     typeof(ClientPlugins.Timelines.GoogleCalendar.GoogleCalendarPlugin).Assembly,
+    typeof(ClientPlugins.Timelines.OutlookCalendar.OutlookCalendarPlugin).Assembly,
     typeof(Plugins.BluebeamRevu.BluebeamRevuRetriever).Assembly,
     typeof(Plugins.Brave.BravePluginServiceConfigurator).Assembly,
     typeof(Plugins.CustomTitle.CustomTitlePlugin).Assembly,

@@ -1,15 +1,16 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using Finkit.ManicTime.Client.Main.Timelines.ViewModel;
-using Finkit.ManicTime.Client.Main.Wizards;
+using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Client.Plugins.Timelines;
+using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Plugins;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 
 namespace ClientPlugins.Timelines.OutlookCalendar
 {
@@ -21,7 +22,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
         private const string TranslateOutlookCalendarName = "ManicTime.Plugin.OutlookCalendar.Name";
 
-        public OutlookCalendarPlugin(ITranslator translator, TimelinesPlugin timelinesPlugin)
+        public OutlookCalendarPlugin(ITranslator translator, TimelinesPlugin timelinesPlugin, ISourceTypeRegistry sourceTypeRegistry,
+            OutlookCalendarDayViewLoader loader, Func<AddOutlookCalendarSourceTimelineViewModel> createAddOutlookCalendarSourceTimelineViewModel,
+            OutlookCalendarActivityFetcher outlookCalendarActivityFetcher)
         {
             var timelineType = new TimelineType();
             timelinesPlugin.TimelineTypeProvider.RegisterTimelineType(() =>
@@ -33,6 +36,12 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             });
 
             timelinesPlugin.TimelineTypeProvider.RegisterTimelineDataLoader(TimelineTypeName, new Func<TimelineDataLoader>(() => new SingleGroupActivityTimelineDataLoader(() => new SingleGroupActivity())));
+
+            sourceTypeRegistry.RegisterDayViewLoader(TimelineTypeName, loader);
+            sourceTypeRegistry.RegisterAddTimelineViewModelFactory(TimelineTypeName, () => createAddOutlookCalendarSourceTimelineViewModel());
+            sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName, () => translator.GetTranslation(TranslateOutlookCalendarName), 1)
+                .WithHelpTopic(WebTopics.HelpAddOutlookTimeline));
+            sourceTypeRegistry.RegisterActivityFetcher(TimelineTypeName, outlookCalendarActivityFetcher);
         }
     }
 

@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 
 namespace ClientPlugins.Timelines.OutlookCalendar
 {
@@ -7,7 +8,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         public void ConfigureServices(IServiceCollection services)
         {
             services.AddSingleton<OutlookCalendarDayViewLoader>()
-                       .AddSingleton<OutlookCalendarActivityFetcher>();
+                       .AddSingleton<OutlookCalendarActivityFetcher>()
+                       .AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
         }
     }
 }

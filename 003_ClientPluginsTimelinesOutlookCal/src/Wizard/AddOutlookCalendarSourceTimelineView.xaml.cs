@@ -1,8 +1,5 @@
-using Finkit.ManicTime.Client.Main.Timelines.ViewModel;
-using Finkit.ManicTime.Client.Main.Wizards;
 using Finkit.ManicTime.Client.Main.Views;
 using Finkit.ManicTime.Plugins.Activities;
-using Finkit.ManicTime.Shared.Utils;
 using System.Windows;
 
 namespace ClientPlugins.Timelines.OutlookCalendar.Wizard

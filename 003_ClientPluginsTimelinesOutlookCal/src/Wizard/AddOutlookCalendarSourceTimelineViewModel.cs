@@ -228,8 +228,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                 OutlookCalendarTimeline timeline;
                 if (State.EditedTimeline == null)
                 {
-                    timeline = (OutlookCalendarTimeline)_timelineFactory.Create(nameof(OutlookCalendar), nameof(OutlookCalendar));
-                    timeline.SourceTypeName = nameof(OutlookCalendar);
+                    timeline = (OutlookCalendarTimeline)_timelineFactory.Create(OutlookCalendarPlugin.TimelineTypeName, OutlookCalendarPlugin.TimelineTypeName);
+                    timeline.SourceTypeName = OutlookCalendarPlugin.SourceTypeName;
                 }
                 else
                     timeline = (OutlookCalendarTimeline)State.EditedTimeline;
