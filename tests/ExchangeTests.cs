@@ -26,11 +26,11 @@ public class ExchangeTests : IDisposable
                 {
                     id = "cal-work", name = "Work", color = "#3366CC", isDefault = true, items = new object[]
                     {
-                        new { id = "e1", subject = "[ext] Planning", location = "Room 1", categories = new[] { "Blue", "Project" }, start = At(0, 9), end = At(0, 10) },
+                        new { id = "e1", subject = "[ext] Planning", location = "Room 1", categories = new[] { "Blue", "Project" }, start = At(0, 9), end = At(0, 10), lastModified = At(-20, 8) },
                         new { id = "e2", subject = "", start = At(-1, 13), end = At(-1, 14), recurrence = "FREQ=WEEKLY" },
                         new { id = "e3", subject = "Holiday", isAllDay = true, start = At(0, 0), end = At(1, 0) },
                         new { id = "e4", subject = "Old", start = At(-10, 9), end = At(-10, 10) },
-                        new { id = "e5", subject = "Far", start = At(5, 9), end = At(5, 10) },
+                        new { id = "e5", subject = "Far", start = At(5, 9), end = At(5, 10), lastModified = At(0, 8) },
                     },
                 },
                 new { id = "cal-home", name = "Home", items = new object[] { new { id = "h1", subject = "Dentist", start = At(0, 16), end = At(0, 17) } } },
@@ -42,10 +42,10 @@ public class ExchangeTests : IDisposable
 
     public void Dispose() => test.Dispose();
 
-    private ExchangeCalendarTimeline Timeline(object properties, int removeUntilDays = 0)
+    private ExchangeCalendarTimeline Timeline(object properties, int removeUntilDays = 0, string loadingDateField = "EventTime")
     {
         var file = Path.Combine(test.Root, "exchange.json");
-        var args = new { sources = new[] { new { name = "Work", tags = "work", tracking = 3, removeUntilDays, subjectReplaceStr = "^\\[ext\\] ", subjectReplaceWith = "" } } };
+        var args = new { sources = new[] { new { name = "Work", tags = "work", tracking = 3, removeUntilDays, subjectReplaceStr = "^\\[ext\\] ", subjectReplaceWith = "" } }, loadingDateField };
         File.WriteAllText(file, JsonSerializer.Serialize(new { type = ExchangeCalendarLoaderPluginConstants.TimelineTypeName, properties, args }));
         var timeline = (ExchangeCalendarTimeline)test.Host.Timelines.CreateFromFile(file);
         if (timeline.AccessToken != null)
@@ -87,6 +87,15 @@ public class ExchangeTests : IDisposable
              $"{Day(0, 9)} - {Day(0, 10)} | Planning | Work | location=Room 1 | keys=Planning,Planning,l:Room 1,Work,-manictime, | tags=work;Blue;Project | rawDataId=e1",
              $"{Day(0, 0)} - {Day(1, 0)} | Holiday | Work | keys=Holiday,Holiday,Work,-manictime, | tags=work; | rawDataId=e3"],
             activities);
+    }
+
+    [Fact]
+    public void FetchByUpdateTimeAnswersTheEventsUpdatedInTheRange()
+    {
+        var timeline = Timeline(Token(), loadingDateField: "EventUpdateTime");
+        Assert.Equal(
+            [$"{Day(5, 9)} - {Day(5, 10)} | Far | Work | keys=Far,Far,Work,-manictime, | tags=work; | rawDataId=e5"],
+            test.Host.Timelines.Fetch(timeline, Today.AddDays(-1), Today.AddDays(1)).Select(TimelineRegistry.Describe));
     }
 
     private Activity[] Import(ExchangeCalendarTimeline timeline) =>
