@@ -221,8 +221,7 @@ namespace Finkit.ManicTime.Client.Timelines.Messaging
 
         public Task<Timeline> SaveTimeline(Timeline timeline, CancellationToken cancellationToken)
         {
-            timeline.Timestamp = Math.Max(DateTime.UtcNow.Ticks, Interlocked.Increment(ref lastTimestamp));
-            lastTimestamp = timeline.Timestamp;
+            timeline.Timestamp = Interlocked.Increment(ref lastTimestamp);
             return Task.FromResult(timeline);
         }
     }
