@@ -6,11 +6,8 @@ namespace JumpList.Automatic
     {
         public AutomaticDestination(string sourceFile)
         {
-            SourceFile = sourceFile;
             Paths = File.ReadAllLines(sourceFile).Select(l => l.Trim()).Where(l => l.Length > 0).ToArray();
         }
-
-        public string SourceFile { get; }
 
         /// <summary>The recent paths, the most recent first.</summary>
         public IReadOnlyList<string> Paths { get; }
