@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Text.Json;
 using ClientPlugins.Timelines.ExchangeCalendar;
 using Exchange365WS;
@@ -100,7 +101,7 @@ public class ExchangeTests : IDisposable
 
     private Activity[] Import(ExchangeCalendarTimeline timeline) =>
         ExchangeCalendarImporter.GetEvents(timeline, () => new Group(), () => new Activity(), Today, Today.AddDays(1).AddTicks(-1),
-            test.Host.Services.GetRequiredService<Office365CalendarService>(), server => "secret", TimeSpan.Zero);
+            test.Host.Services.GetRequiredService<Office365CalendarService>(), password => password == "sealed" ? "secret" : throw new CryptographicException(), TimeSpan.Zero);
 
     private static string Imported(Activity a) => $"{a.StartTime:HH:mm}-{a.EndTime:HH:mm} {a.DisplayName} [{a.Group.DisplayName} #{a.Group.Color:X8}]{(a.IsActive ? "" : " inactive")}";
 
@@ -122,13 +123,15 @@ public class ExchangeTests : IDisposable
         {
             new { id = "w1", subject = "Review", location = "Lab", categories = new[] { "Red" }, start = Today.AddHours(-1), end = Today.AddHours(1), isAllDayEvent = false },
             new { id = "w2", subject = "Off", location = (string)null, categories = (string[])null, start = Today, end = Today.AddDays(1), isAllDayEvent = true },
+            new { id = "w3", subject = "Before", location = (string)null, categories = (string[])null, start = Today.AddHours(-10), end = Today.AddHours(-9), isAllDayEvent = false },
+            new { id = "w4", subject = "After", location = (string)null, categories = (string[])null, start = Today.AddHours(33), end = Today.AddHours(34), isAllDayEvent = false },
         };
         File.WriteAllText(Path.Combine(test.Root, "ews.json"), JsonSerializer.Serialize(items));
         Environment.SetEnvironmentVariable(ExchangeServicePortTypeClient.ItemsFileSetting, Path.Combine(test.Root, "ews.json"));
 
         Assert.Equal(
             ["00:00-01:00 Review (Lab) (Red) [Exchange Calendar #FFDDDDDD]", "00:00-23:59 Off [Exchange Calendar #FFDDDDDD] inactive"],
-            Import(Timeline(new { EmailServer = "mail", Username = "me" })).Select(Imported).Order());
+            Import(Timeline(new { EmailServer = "mail", Username = "me", Password = "sealed" })).Select(Imported).Order());
         Assert.Equal("Missing authentication credentials for Exchange calendar", Assert.Throws<Exception>(() => Import(Timeline(new { }))).Message);
     }
 }

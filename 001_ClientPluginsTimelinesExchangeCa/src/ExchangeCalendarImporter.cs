@@ -20,9 +20,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 		public static Activity[] GetEvents(ExchangeCalendarTimeline timeline, Func<Group> getNewGroup, Func<Activity> getNewActivity, DateTime from, DateTime to, Office365CalendarService office365CalenderService, Func<string, string> decryptPassword, TimeSpan dayStartShift)
 		{
 			if (timeline.Properties.TryGetValue("EmailServer", out object emailServer)
-				&& timeline.Properties.TryGetValue("Username", out object username))
+				&& timeline.Properties.TryGetValue("Username", out object username)
+				&& timeline.Properties.TryGetValue("Password", out object password))
 			{
-				var calendarItems = ExchangeCalendarService.GetCalendarItems((string)username, decryptPassword((string)emailServer), from.AddDays(-2), to.AddDays(1));
+				var calendarItems = ExchangeCalendarService.GetCalendarItems((string)emailServer, (string)username, decryptPassword((string)password), from.AddDays(-2), to.AddDays(1));
 				return GetEvents(getNewActivity, getNewGroup, calendarItems.ToArray(), from, to, dayStartShift);
 			}
 			else if (timeline.AccessToken != null)
@@ -105,6 +106,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 				var calendarItem = calendarItems[i];
 				if (calendarItem.IsAllDayEvent
 					&& from.GetShiftedTime(dayStartShift) != calendarItem.Start.ToClockLocalTime())
+				{
+					continue;
+				}
+
+				if (!calendarItem.IsAllDayEvent
+					&& (calendarItem.End.ToClockLocalTime() <= from || calendarItem.Start.ToClockLocalTime() >= to))
 				{
 					continue;
 				}

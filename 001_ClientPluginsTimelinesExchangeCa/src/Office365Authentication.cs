@@ -76,15 +76,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
                 // enable access to token caches
                 client.UserTokenCache.SetBeforeAccess(TokenCacheSetBeforeAccess);
+                client.UserTokenCache.SetAfterAccess(TokenCacheSetAfterAccess);
 
                 // find the first account
                 var accounts = await client.GetAccountsAsync().ConfigureAwait(false);
 
                 // refresh access token
                 var result = await client.AcquireTokenSilent(AuthenticationConstants.GraphScopes, accounts.FirstOrDefault()).ExecuteAsync();
-
-                // enable token caches
-                client.UserTokenCache.SetAfterAccess(TokenCacheSetAfterAccess);
 
                 // save result
                 globalCredentials.SetGlobalCredentials(result, serializedCache, MsalV3);

@@ -159,6 +159,14 @@ namespace Exchange365WS
             return Respond(new FindItemResponseMessageType { RootFolder = new FindItemParentType { Item = new ArrayOfRealItemsType { Items = items.Length == 0 ? null : items } } });
         }
 
+        public void Close()
+        {
+        }
+
+        public void Abort()
+        {
+        }
+
         private static FindItemResponse Respond(ResponseMessageType message) =>
             new() { FindItemResponse1 = new FindItemResponseType { ResponseMessages = new ArrayOfResponseMessagesType { Items = [message] } } };
 

@@ -8,11 +8,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
 {
     public class ExchangeCalendarService
     {
-        public static IEnumerable<CalendarItemType> GetCalendarItems(string username, string password,
+        public static IEnumerable<CalendarItemType> GetCalendarItems(string server, string username, string password,
             DateTime from, DateTime to)
         {
             var remoteAddress = new Uri(
-                "https://outlook.office365.com/EWS/Exchange.asmx");
+                $"https://{server}/EWS/Exchange.asmx");
 
             var binding = new BasicHttpBinding();
             binding.Security.Mode = BasicHttpSecurityMode.Transport;
@@ -30,7 +30,17 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
             calendarView.MaxEntriesReturned = 500;
             calendarView.MaxEntriesReturnedSpecified = true;
 
-            return GetItems(client, calendarView);
+            try
+            {
+                var items = GetItems(client, calendarView);
+                client.Close();
+                return items;
+            }
+            catch
+            {
+                client.Abort();
+                throw;
+            }
         }
 
         private static IEnumerable<CalendarItemType> GetItems(ExchangeServicePortTypeClient client,

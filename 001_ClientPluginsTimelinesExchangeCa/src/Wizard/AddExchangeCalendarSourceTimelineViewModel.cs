@@ -179,7 +179,7 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
         if (this.State.EditedTimeline != null)
         {
             ExchangeCalendarTimeline editedTimeline = (ExchangeCalendarTimeline)this.State.EditedTimeline;
-            this.Title = !string.IsNullOrEmpty(this.State.EditedTimeline.DisplayName) ? this.State.EditedTimeline.DisplayName : Translation.Current["ScreenshotsTimeline"];
+            this.Title = !string.IsNullOrEmpty(this.State.EditedTimeline.DisplayName) ? this.State.EditedTimeline.DisplayName : Translation.Current["ExchangeCalendar_Timeline"];
             this.UpdateInterval = this.State.EditedTimeline.UpdateInterval.TotalSeconds.ToString((IFormatProvider)CultureInfo.InvariantCulture);
             if (editedTimeline.AccessToken != null)
                 this.office365Credentials.SetGlobalCredentialsFromTimelineOptions(editedTimeline);
@@ -257,7 +257,7 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
             }
             else
                 timeline = (ExchangeCalendarTimeline)this.State.EditedTimeline;
-            timeline.DisplayName = string.IsNullOrEmpty(this.Title) ? Translation.Current["ScreenshotsTimeline"] : this.Title;
+            timeline.DisplayName = string.IsNullOrEmpty(this.Title) ? Translation.Current["ExchangeCalendar_Timeline"] : this.Title;
             timeline.UpdateInterval = TimeSpan.FromSeconds((double)(string.IsNullOrEmpty(this.UpdateInterval) ? 60 : int.Parse(this.UpdateInterval)));
             timeline.Color = this.GetTimelineColor();
             ((ConcurrentDictionary<string, object>)timeline.Properties).TryRemove("NextAction", out object _);
