@@ -1,7 +1,10 @@
 using System.Text.Json;
 using ClientPlugins.Timelines.GoogleCalendar;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
 using HostStandIn;
 using ManicTime.GoogleCalendar;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Tests;
 
@@ -36,7 +39,7 @@ public class GoogleTests : IDisposable
 
     public void Dispose() => test.Dispose();
 
-    private static string Describe(Finkit.ManicTime.Plugins.Activities.Activity activity) =>
+    private static string Describe(Activity activity) =>
         string.Join(" | ", TimelineRegistry.Describe(activity).Split(" | ").Where(f => !f.StartsWith("sourceId=")));
 
     [Fact]
@@ -57,6 +60,10 @@ public class GoogleTests : IDisposable
             ["2026-12-15 09:00 - 2026-12-15 09:15 | Standup (Room 2) | Work | color=#FF3366CC | inactive=true",
              "2026-12-15 23:00 - 2026-12-15 23:59 | Late | Work | color=#FF3366CC | inactive=true"],
             test.Host.Timelines.LoadDayView(timeline, new DateTime(2026, 12, 15), TimeSpan.Zero).Select(Describe));
+
+        var importer = test.Host.Services.GetRequiredService<GoogleCalendarImporter>();
+        Assert.Equal(["Late", "Retro", "Standup (Room 2)"],
+            importer.GetEvents("key-1", () => new Group(), () => new Activity(), ["work", "team"], new DateTime(2026, 12, 14), new DateTime(2026, 12, 16).AddTicks(-1)).Select(a => a.DisplayName).Order());
     }
 
     [Fact]

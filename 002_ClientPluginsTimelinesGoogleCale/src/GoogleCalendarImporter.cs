@@ -47,9 +47,9 @@ public class GoogleCalendarImporter
                         .Where(
                             calendarEvent => !calendarEvent.IsAllDay &&
                                              !(calendarEvent.StartTime.DateTime.FromUnshiftedDateTime() >
-                                               from.AsStartDate(dayStartShift)) &&
+                                               to.AsStartDate(dayStartShift)) &&
                                              !(calendarEvent.EndTime.DateTime.FromUnshiftedDateTime() <
-                                               to.AsStartDate(dayStartShift)))
+                                               from.AsStartDate(dayStartShift)))
                         .Select(
                             calendarEvent =>
                             {

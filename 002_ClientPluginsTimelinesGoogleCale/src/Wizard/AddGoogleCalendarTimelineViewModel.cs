@@ -95,7 +95,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                     ? Translation.Current[Labels.GoogleCalendarTimelineSetup]
                     : State.EditedTimeline.DisplayName;
 
-                await GetCalendarListAsync();
+                try
+                {
+                    await GetCalendarListAsync();
+                }
+                catch (Exception error)
+                {
+                    Error = error;
+                }
             }
 
             AuthorizeCommand.CanExecute = isNewTimeline;
@@ -105,6 +112,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         {
             IsRefreshing = true;
             ShowCancelButton = true;
+            Error = null;
             _cancellationTokenSource = new CancellationTokenSource();
 
             try
@@ -127,13 +135,16 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 _cancellationTokenSource = null;
             }
 
-            try
+            if (_credential != null)
             {
-                await GetCalendarListAsync();
-            }
-            catch (Exception error)
-            {
-                Error = error;
+                try
+                {
+                    await GetCalendarListAsync();
+                }
+                catch (Exception error)
+                {
+                    Error = error;
+                }
             }
 
             OnPropertyChanged(nameof(ConnectionSuccessful));
@@ -185,7 +196,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
             timeline.DisplayName = String.IsNullOrEmpty(Title) ? Translation.Current[Labels.GoogleCalendarPlugin] : Title;
             timeline.UpdateInterval = TimeSpan.FromMinutes(5);
-            var calendars = CalendarList.Where(x => x.IsChecked).ToArray();
+            var calendars = (CalendarList ?? new GoogleCalendarListItem[0]).Where(x => x.IsChecked).ToArray();
 
             if (!calendars.Any())
             {
