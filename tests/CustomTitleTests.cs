@@ -56,6 +56,17 @@ public class CustomTitleTests
 
             const string expected = "CustomTitleRetreiver: group=notes.txt document=notes type=File";
             Assert.Equal(expected, EditRulesAndWait(test, "notepad\t^(.*) - Notepad$\t^(.*)\\.txt - Notepad$" + Environment.NewLine, i => $"notes{i}.txt - Notepad", expected));
+
+            var watcher = new CustomTitleFileWatcher(LocalRules(test));
+            var start = new Barrier(4);
+            var subscribers = Enumerable.Range(0, 4).Select(_ => new Thread(() =>
+            {
+                start.SignalAndWait();
+                for (var i = 0; i < 5000; i++)
+                    watcher.Changed += (sender, e) => { };
+            }) { IsBackground = true }).ToArray();
+            Array.ForEach(subscribers, thread => thread.Start());
+            Assert.All(subscribers, thread => Assert.True(thread.Join(TimeSpan.FromSeconds(10)), "a subscriber never got through"));
         }
         finally
         {

@@ -29,10 +29,11 @@ namespace Plugins.CustomTitle
             add
             {
                 EventHandler newEvent;
-                var oldEvent = _changed;
+                EventHandler oldEvent;
 
                 do
                 {
+                    oldEvent = _changed;
                     newEvent = oldEvent;
                     newEvent = (EventHandler)Delegate.Combine(newEvent, value);
                 }
@@ -41,10 +42,11 @@ namespace Plugins.CustomTitle
             remove
             {
                 EventHandler newEvent;
-                var oldEvent = _changed;
+                EventHandler oldEvent;
 
                 do
                 {
+                    oldEvent = _changed;
                     newEvent = oldEvent;
                     newEvent = (EventHandler)Delegate.Remove(newEvent, value);
                 }
@@ -130,15 +132,22 @@ namespace Plugins.CustomTitle
 
         private void FileSystemWatcher_Event(object sender, FileSystemEventArgs e)
         {
+            bool changed = false;
             lock (_sync)
             {
                 if (_jumpListFileWatcher != null)
                 {
                     if (string.Compare(e.FullPath, _path, StringComparison.OrdinalIgnoreCase) == 0)
                     {
-                        Notify();
+                        changed = true;
                     }
                 }
+            }
+
+            // Notified outside the lock: a subscriber may hold its own lock while it stops this watcher.
+            if (changed)
+            {
+                Notify();
             }
         }
 
