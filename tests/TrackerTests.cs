@@ -100,7 +100,7 @@ public class TrackerTests
         Assert.Empty(test.Documents("firefox.exe", 42));
         Assert.Empty(test.Statuses("firefox.exe", 42));
 
-        Assert.Equal(["SocketDocumentRetreiver: group=report.pdf document=/docs/report.pdf type=Path"],
+        Assert.Equal(["SocketDocumentRetreiver: group=/docs document=/docs/report.pdf type=Path"],
             Send("""{"ProcessName": "Firefox", "DocumentType": "Path", "Document": "/docs/report.pdf", "IsPrivate": false}""", "firefox.exe", null));
         Assert.Equal(["SocketStatusProvider: Vacant"], test.Statuses("firefox.exe"));
 

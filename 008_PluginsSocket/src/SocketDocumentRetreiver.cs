@@ -188,7 +188,7 @@ namespace Plugins.Socket
          }
 
 
-         return Path.GetFileName(document);
+         return Path.GetDirectoryName(document);
       }
 
       public static bool? IsPrivate(string processName, int? processId)
