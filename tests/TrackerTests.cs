@@ -85,6 +85,7 @@ public class TrackerTests
         using var test = new TestHost(typeof(SocketDocumentRetreiver).Assembly);
         using var client = new WebSocket("ws://127.0.0.1:18246/");
         client.Connect();
+        Thread.Sleep(500); // the server opens its side just after the handshake; a message sent before that is dropped
 
         string[] Send(string json, string process, int? pid)
         {
