@@ -63,9 +63,8 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
 
 		foreach (CalendarSource source in calenderTimelineArgs.Sources)
 		{
-			foreach (var originalEvent in office365CalenderService.GetCalendarEvents(TimeRange.Until(eventStartDate, eventEndDate), calenderTimelineArgs.ProcessRecurrences, source, true, calendarLoadingDateField, CancellationToken.None))
+			foreach (var calEvent in office365CalenderService.GetCalendarEvents(TimeRange.Until(eventStartDate, eventEndDate), calenderTimelineArgs.ProcessRecurrences, source, true, calendarLoadingDateField, CancellationToken.None))
 			{
-				var calEvent = originalEvent;
 				var startTime = calEvent.StartTime;
 				var endTime = calEvent.EndTime;
 

@@ -55,10 +55,8 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
 			try
 			{
 				Dictionary<Timeline, DayViewLoadResult> result = [];
-				foreach (var tt in timelinesWithTimestamps.Select(t => t.Key))
+				foreach (var timeline in timelinesWithTimestamps.Keys)
 				{
-					Timeline timeline = tt;
-
 					var group = timelineEntityFactory.Create<Group>(timeline);
 					var activity = timelineEntityFactory.Create<Activity>(timeline);
 
@@ -73,9 +71,8 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
 
 					foreach (CalendarSource source in calenderTimelineArgs.Sources)
 					{
-						foreach (var originalEvent in office365CalenderService.GetCalendarEvents(TimeRange.Until(eventStartDate, eventEndDate), calenderTimelineArgs.ProcessRecurrences, source, false, calendarLoadingDateField, default))
+						foreach (var calEvent in office365CalenderService.GetCalendarEvents(TimeRange.Until(eventStartDate, eventEndDate), calenderTimelineArgs.ProcessRecurrences, source, false, calendarLoadingDateField, default))
 						{
-							var calEvent = originalEvent;
 							var startTime = calEvent.StartTime;
 							var endTime = calEvent.EndTime;
 

@@ -166,7 +166,7 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
         this.UpdateInterval = "60";
         this.HelpTopic = WebTopics.HelpAddExchangeTimeline;
         this.IsAuthSuccess = false;
-        this.TestConnectionCommand = new DelegateCommand(new Action(this.TestConnectionAsync))
+        this.TestConnectionCommand = new DelegateCommand(this.TestConnectionAsync)
         {
             CanExecute = true
         };
@@ -180,7 +180,7 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
         {
             ExchangeCalendarTimeline editedTimeline = (ExchangeCalendarTimeline)this.State.EditedTimeline;
             this.Title = !string.IsNullOrEmpty(this.State.EditedTimeline.DisplayName) ? this.State.EditedTimeline.DisplayName : Translation.Current["ExchangeCalendar_Timeline"];
-            this.UpdateInterval = this.State.EditedTimeline.UpdateInterval.TotalSeconds.ToString((IFormatProvider)CultureInfo.InvariantCulture);
+            this.UpdateInterval = this.State.EditedTimeline.UpdateInterval.TotalSeconds.ToString(CultureInfo.InvariantCulture);
             if (editedTimeline.AccessToken != null)
                 this.office365Credentials.SetGlobalCredentialsFromTimelineOptions(editedTimeline);
             this.loaded = true;
@@ -191,7 +191,7 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
 
     private async void TestConnectionAsync()
     {
-        this.Error = (Exception)null;
+        this.Error = null;
         this.ConnectionStatusVisible = false;
         this.NoCalendarsSelectedMessageVisible = false;
         try
@@ -210,13 +210,13 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
             this.IsAuthSuccess = false;
             ApplicationLog.WriteError(ex);
             this.CalendarListVisible = false;
-            Application.Current.Dispatcher.Invoke<bool>(new Func<bool>(this.EnableTestConnectionCommand));
+            Application.Current.Dispatcher.Invoke<bool>(this.EnableTestConnectionCommand);
         }
         finally
         {
             this.ShowCancelButton = false;
             this.IsRefreshing = false;
-            this.cancellationTokenSource = (CancellationTokenSource)null;
+            this.cancellationTokenSource = null;
         }
     }
 
@@ -231,18 +231,18 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
         ExchangeCalendarTimeline exchangeCalendarTimeline = (ExchangeCalendarTimeline)this.State.EditedTimeline;
         this.CalendarList = await this.office365CalenderService.GetCalendarViewModelItems();
         if (exchangeCalendarTimeline != null && exchangeCalendarTimeline.SelectedCalendars != null)
-            this.CalendarList.Each<Office365CalendarViewModelItem>((Action<Office365CalendarViewModelItem>)(cal =>
+            this.CalendarList.Each(cal =>
             {
-                if (!((IEnumerable<string>)exchangeCalendarTimeline.SelectedCalendars).Contains<string>(cal.Id))
+                if (!exchangeCalendarTimeline.SelectedCalendars.Contains(cal.Id))
                     return;
                 cal.IsChecked = true;
-            }));
+            });
         this.CalendarListVisible = true;
     }
 
     private int GetTimelineColor()
     {
-        return this.State.EditedTimeline != null ? ((ExchangeCalendarTimeline)this.State.EditedTimeline).Color : ColorHelper.RgbValuesToColor((byte)33, (byte)110, (byte)182);
+        return this.State.EditedTimeline != null ? ((ExchangeCalendarTimeline)this.State.EditedTimeline).Color : ColorHelper.RgbValuesToColor(33, 110, 182);
     }
 
     private bool SaveTimeline()
@@ -258,7 +258,7 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
             else
                 timeline = (ExchangeCalendarTimeline)this.State.EditedTimeline;
             timeline.DisplayName = string.IsNullOrEmpty(this.Title) ? Translation.Current["ExchangeCalendar_Timeline"] : this.Title;
-            timeline.UpdateInterval = TimeSpan.FromSeconds((double)(string.IsNullOrEmpty(this.UpdateInterval) ? 60 : int.Parse(this.UpdateInterval)));
+            timeline.UpdateInterval = TimeSpan.FromSeconds(string.IsNullOrEmpty(this.UpdateInterval) ? 60 : int.Parse(this.UpdateInterval));
             timeline.Color = this.GetTimelineColor();
             ((ConcurrentDictionary<string, object>)timeline.Properties).TryRemove("NextAction", out object _);
             ((ConcurrentDictionary<string, object>)timeline.Properties).TryRemove("Guid", out object _);
@@ -266,21 +266,21 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
             timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(this.office365Credentials.ValidUntilUtc);
             timeline.SerializedTokenCacheFormat = this.office365Credentials.SerializedTokenCacheFormat;
             if (this.office365Credentials.SerializedTokenCache != null)
-                timeline.SerializedTokenCache = this.office365Credentials.SerializedTokenCache.Select<byte, int>((Func<byte, int>)(d => (int)d)).ToArray<int>();
+                timeline.SerializedTokenCache = this.office365Credentials.SerializedTokenCache.Select(d => (int)d).ToArray();
             timeline.SourceAddress = "";
-            Office365CalendarViewModelItem[] array1 = this.CalendarList.Where<Office365CalendarViewModelItem>((Func<Office365CalendarViewModelItem, bool>)(d => d.IsChecked)).ToArray<Office365CalendarViewModelItem>();
-            if (!array1.Any<Office365CalendarViewModelItem>())
+            Office365CalendarViewModelItem[] checkedCalendars = this.CalendarList.Where(d => d.IsChecked).ToArray();
+            if (!checkedCalendars.Any())
             {
                 ViewHelper.ShowMessage(Application.Current.MainWindow, Translation.Current["ExchangeCalendar_Calendar_Choose_At_Least_One"], Translation.Current["ExchangeCalendar_Title_Calendar_Choose"], MessageButtons.Ok);
                 this.NoCalendarsSelectedMessageVisible = true;
                 return false;
             }
             this.NoCalendarsSelectedMessageVisible = false;
-            timeline.SelectedCalendars = ((IEnumerable<Office365CalendarViewModelItem>)array1).Select<Office365CalendarViewModelItem, string>((Func<Office365CalendarViewModelItem, string>)(d => d.Id)).ToArray<string>();
+            timeline.SelectedCalendars = checkedCalendars.Select(d => d.Id).ToArray();
             if (this.State.EditedTimeline == null)
-                this.State.AddTimeline((Timeline)timeline);
+                this.State.AddTimeline(timeline);
             else
-                this.State.UpdateTimeline((Timeline)timeline);
+                this.State.UpdateTimeline(timeline);
         }
         catch (Exception ex)
         {
@@ -293,7 +293,7 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
 
     private bool SaveTimelineOnDispatcher()
     {
-        return Application.Current.Dispatcher.Invoke<bool>(new Func<bool>(this.ValidateAndSaveTimeline));
+        return Application.Current.Dispatcher.Invoke<bool>(this.ValidateAndSaveTimeline);
     }
 
     private bool ValidateAndSaveTimeline()
@@ -308,10 +308,10 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
 
     public override Task<bool> CanMoveToNextPage()
     {
-        return Task.Run<bool>(new Func<bool>(this.SaveTimelineOnDispatcher));
+        return Task.Run<bool>(this.SaveTimelineOnDispatcher);
     }
 
-    public override WizardModel<TimelineEditorWizardState> GetNextPage() => (WizardModel<TimelineEditorWizardState>)null;
+    public override WizardModel<TimelineEditorWizardState> GetNextPage() => null;
 
     public override bool IsLastPage => true;
 
