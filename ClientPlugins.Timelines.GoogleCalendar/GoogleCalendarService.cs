@@ -61,8 +61,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
         private async Task SetColors(string timelineKey)
         {
-            var services = await GetCalendarService(timelineKey).ConfigureAwait(false);
-            CalendarColors = await GoogleApiService.GetColorsAsync(services);
+            var service = await GetCalendarService(timelineKey).ConfigureAwait(false);
+            CalendarColors = await GoogleApiService.GetColorsAsync(service);
         }
 
         public async Task<CalendarEventGroup?[]?> GetCalendarEvents(string timelineKey, DateTime from, DateTime to, string[] calendarIds)
@@ -92,7 +92,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 
         private GoogleCalendarListItem ConvertToGoogleCalendarListItem(CalendarListEntry entry)
         {
-            var listEntry = new GoogleCalendarListItem
+            return new GoogleCalendarListItem
             {
                 IsChecked = false,
                 Summary = entry.Summary,
@@ -100,7 +100,6 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 Description = entry.Description,
                 BackgroundColor = new SolidColorBrush(ConvertColor(ColorHelper.ToArgb(entry.BackgroundColor))),
             };
-            return listEntry;
         }
 
         private System.Windows.Media.Color ConvertColor(int rgb)

@@ -86,7 +86,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
         public override async void OnViewLoaded(Boolean isReloaded)
         {
-            OnViewLoadedAsync(isReloaded);
+            base.OnViewLoaded(isReloaded);
             var isNewTimeline = State.EditedTimeline == null;
 
             if (!isNewTimeline)
@@ -276,11 +276,6 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             }
         }
 
-        [System.Diagnostics.DebuggerHidden]
-        private void OnViewLoadedAsync(Boolean isReloaded) { base.OnViewLoaded(isReloaded); }
-
-        private Boolean GoToNextPageOnUiThread() { return Application.Current.Dispatcher.Invoke<Boolean>(OnLoadedAsync); }
-
-        private Boolean OnLoadedAsync() { return GoToNextPageOnDispatcher(); }
+        private Boolean GoToNextPageOnUiThread() { return Application.Current.Dispatcher.Invoke<Boolean>(GoToNextPageOnDispatcher); }
     }
 }
