@@ -29,14 +29,14 @@ namespace ClientPlugins.Timelines.OutlookCalendar
         public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query,
             DefaultNodeBehavior defaultNodeBehavior)
         {
-            var time = this._globalAppSettings.GetSnapshot(null, false).GetDayStartShift();
+            var dayStartShift = this._globalAppSettings.GetSnapshot(null, false).GetDayStartShift();
             for (var date = endDate; date >= startDate; date--)
             {
-                var timeLine = (OutlookCalendarTimeline)timeline;
-                var events = OutlookCalendarImporter.GetEvents(timeLine.OutlookCalendars, timeLine.UseCategories,
+                var outlookTimeline = (OutlookCalendarTimeline)timeline;
+                var events = OutlookCalendarImporter.GetEvents(outlookTimeline.OutlookCalendars, outlookTimeline.UseCategories,
                         () => _timelineEntityFactory.Create<Group>(timeline),
-                        () => _timelineEntityFactory.Create<Activity>(timeLine), WindowsDayStartShiftHelper.AsStartDateTime(date, (TimeSpan)time), WindowsDayStartShiftHelper.AsEndDateTime(date, (TimeSpan)time),
-                        (TimeSpan)time);
+                        () => _timelineEntityFactory.Create<Activity>(outlookTimeline), WindowsDayStartShiftHelper.AsStartDateTime(date, dayStartShift), WindowsDayStartShiftHelper.AsEndDateTime(date, dayStartShift),
+                        dayStartShift);
 
                 foreach (var evt in events.OrderByDescending(a => a.EndTime))
                     yield return evt;

@@ -38,13 +38,13 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     {
                         try
                         {
-                            var wt1 = (OutlookCalendarTimeline)timeline;
+                            var outlookTimeline = (OutlookCalendarTimeline)timeline;
 
                             onLoadComplete(new[] { timeline }.ToDictionary(a => a, a => new DayViewLoadResult(
-                                    OutlookCalendarImporter.GetEvents(wt1.OutlookCalendars, wt1.UseCategories,
+                                    OutlookCalendarImporter.GetEvents(outlookTimeline.OutlookCalendars, outlookTimeline.UseCategories,
                                         () => _timelineEntityFactory.Create<Group>(timeline),
                                         () => _timelineEntityFactory.Create<Activity>(timeline), fromLocalTime,
-                                        toLocalTime, (TimeSpan)_globalAppSettings.GetSnapshot(null, false).GetDayStartShift()), new Folder[0], null)),
+                                        toLocalTime, _globalAppSettings.GetSnapshot(null, false).GetDayStartShift()), new Folder[0], null)),
                                 null);
                         }
                         catch (Exception e)

@@ -35,7 +35,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     timeline => timeline.TimelineType.GetDefaultDisplayName());
             });
 
-            timelinesPlugin.TimelineTypeProvider.RegisterTimelineDataLoader(TimelineTypeName, new Func<TimelineDataLoader>(() => new SingleGroupActivityTimelineDataLoader(() => new SingleGroupActivity())));
+            timelinesPlugin.TimelineTypeProvider.RegisterTimelineDataLoader(TimelineTypeName, () => new SingleGroupActivityTimelineDataLoader(() => new SingleGroupActivity()));
 
             sourceTypeRegistry.RegisterDayViewLoader(TimelineTypeName, loader);
             sourceTypeRegistry.RegisterAddTimelineViewModelFactory(TimelineTypeName, () => createAddOutlookCalendarSourceTimelineViewModel());

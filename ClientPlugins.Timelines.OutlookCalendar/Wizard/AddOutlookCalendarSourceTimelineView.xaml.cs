@@ -9,7 +9,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
     /// </summary>
     public partial class AddOutlookCalendarSourceTimelineView : ViewControl
     {
-        public AddOutlookCalendarSourceTimelineView() : base()
+        public AddOutlookCalendarSourceTimelineView()
         {
             InitializeComponent();
         }

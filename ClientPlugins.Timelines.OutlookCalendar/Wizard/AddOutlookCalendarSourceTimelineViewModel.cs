@@ -180,7 +180,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                         UpdateInterval = "1";
                     }
 
-                    if (GetCalendars())
+                    if (SaveTimeline())
                         return true;
 
                     ConnectionStatusVisible = true;
@@ -213,7 +213,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
             return ColorHelper.RgbValuesToColor(241, 241, 241);
         }
 
-        bool GetCalendars()
+        bool SaveTimeline()
         {
             try
             {
@@ -240,7 +240,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                 timeline.UseCategories = UseCategories;
                 timeline.SourceAddress = "";
 
-                var dayStartShift = (TimeSpan)_globalAppSettings.GetSnapshot().GetDayStartShift();
+                var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
 
                 OutlookCalendarImporter.GetEvents(
                     selectedCalendars, 
