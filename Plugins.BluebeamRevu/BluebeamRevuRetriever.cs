@@ -99,7 +99,7 @@ public class BluebeamRevuRetriever : DocumentRetreiverBase
 			return;
 		}
 
-		_documentsByProduct[productMajorPart] = ReadRecentDocuments( file).Select( x => new { First = Path.GetFileNameWithoutExtension( x.Name), Second = x }).GroupBy(x => x.First).Select(x => x.OrderByDescending(x => x.Second.Modified).First()).ToDictionary(x => x.First, x => x.Second);
+		_documentsByProduct[productMajorPart] = ReadRecentDocuments( file).Select( x => new { BaseName = Path.GetFileNameWithoutExtension( x.Name), Document = x }).GroupBy(x => x.BaseName).Select(x => x.OrderByDescending(x => x.Document.LastOpened).First()).ToDictionary(x => x.BaseName, x => x.Document);
 		_lastReadTimeByProduct[productMajorPart] = file.LastWriteTimeUtc;
 	}
 

@@ -2,10 +2,10 @@ internal class DocumentEntry
 {
 	private readonly string _directory;
 	private readonly string _name;
-	private readonly DateTime _modified;
-	private readonly int _index;
-	private readonly string _title;
-	private readonly string _kind;
+	private readonly DateTime _lastOpened;
+	private readonly int _fileSize;
+	private readonly string _fileType;
+	private readonly string _lastPage;
 
 	public string Directory
 	{
@@ -23,35 +23,35 @@ internal class DocumentEntry
 		}
 	}
 
-	public DateTime Modified
+	public DateTime LastOpened
 	{
 		get
 		{
-			return _modified;
+			return _lastOpened;
 		}
 	}
 
-	public int Index
+	public int FileSize
 	{
 		get
 		{
-			return _index;
+			return _fileSize;
 		}
 	}
 
-	public string Title
+	public string FileType
 	{
 		get
 		{
-			return _title;
+			return _fileType;
 		}
 	}
 
-	public string Kind
+	public string LastPage
 	{
 		get
 		{
-			return _kind;
+			return _lastPage;
 		}
 	}
 
@@ -59,9 +59,9 @@ internal class DocumentEntry
 	{
 		_directory = path;
 		_name = fileName;
-		_modified = lastOpened;
-		_index = fileSize;
-		_kind = lastPage;
-		_title = fileType;
+		_lastOpened = lastOpened;
+		_fileSize = fileSize;
+		_lastPage = lastPage;
+		_fileType = fileType;
 	}
 }
