@@ -43,14 +43,13 @@ namespace Plugins.Brave
             {
                 return false;
             }
-            int num = versionMajorPart.Value;
 
-            if (num < 142)
+            if (versionMajorPart.Value < 142)
             {
                 return false;
             }
 
-            return num < 143;
+            return versionMajorPart.Value < 143;
         }
     }
 }

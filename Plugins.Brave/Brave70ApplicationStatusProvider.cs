@@ -53,20 +53,20 @@ namespace Plugins.Brave
             string tabTitle = PluginStuff.GetCurrentTabTitle(windowHandle);
             if (tabTitle is null)
             {
-                return default;
+                return false;
             }
             if (!windowTitle.StartsWith(tabTitle, StringComparison.OrdinalIgnoreCase))
             {
                 return windowTitle.EndsWith(" - Brave", StringComparison.OrdinalIgnoreCase);
             }
-            string s = windowTitle.Substring(tabTitle.Length).Trim();
+            string titleSuffix = windowTitle.Substring(tabTitle.Length).Trim();
             if (IsProbablyRussianClient(windowHandle))
             {
-                return s.EndsWith(" - Brave", StringComparison.OrdinalIgnoreCase);
+                return titleSuffix.EndsWith(" - Brave", StringComparison.OrdinalIgnoreCase);
             }
-            if (Regex.IsMatch(s, "^(-|–|—)$"))
+            if (Regex.IsMatch(titleSuffix, "^(-|–|—)$"))
             {
-                return !s[0].IsAnyOf('-', '–');
+                return !titleSuffix[0].IsAnyOf('-', '–');
             }
             return false;
         }
