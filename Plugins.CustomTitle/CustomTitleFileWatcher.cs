@@ -34,8 +34,7 @@ namespace Plugins.CustomTitle
                 do
                 {
                     oldEvent = _changed;
-                    newEvent = oldEvent;
-                    newEvent = (EventHandler)Delegate.Combine(newEvent, value);
+                    newEvent = (EventHandler)Delegate.Combine(oldEvent, value);
                 }
                 while (Interlocked.CompareExchange(ref _changed, newEvent, oldEvent) != oldEvent);
             }
@@ -47,8 +46,7 @@ namespace Plugins.CustomTitle
                 do
                 {
                     oldEvent = _changed;
-                    newEvent = oldEvent;
-                    newEvent = (EventHandler)Delegate.Remove(newEvent, value);
+                    newEvent = (EventHandler)Delegate.Remove(oldEvent, value);
                 }
                 while (Interlocked.CompareExchange(ref _changed, newEvent, oldEvent) != oldEvent);
             }

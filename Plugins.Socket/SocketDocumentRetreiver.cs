@@ -176,10 +176,7 @@ namespace Plugins.Socket
                return null;
             }
 
-            var urlDomain = url.Host;
-
-
-            return urlDomain;
+            return url.Host;
          }
 
          if (documentType != "Path")
